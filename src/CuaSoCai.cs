@@ -25,7 +25,7 @@ internal class CuaSoCai : Form
         BackColor = NEN; ForeColor = CHU; FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         // Scaling is done by hand with p(); automatic scaling would scale the sizes a second time.
         AutoScaleMode = AutoScaleMode.None;
-        float k = DeviceDpi / 96f;
+        float k = Dpi() / 96f;
         // Converts design pixels at 96 DPI; for example 480 at 150% (k = 1.5) gives 720.
         Func<float, int> p = (v) => (int)Math.Round(v * k);
         ClientSize = new Size(p(480), p(300));
@@ -67,6 +67,11 @@ internal class CuaSoCai : Form
         Controls.AddRange(new Control[] { logo, tieu, mo, moTa, desktop, nut, bao });
         AcceptButton = nut;
     }
+
+    // WinForms của Mono không có DeviceDpi và hỏng cả hàm nào nhắc tới nó: đọc riêng ở đây,
+    // không có thì lấy DPI từ Graphics của cửa sổ.
+    int Dpi() { try { return DpiMay(); } catch (MissingMethodException) { using (var g = CreateGraphics()) return (int)g.DpiX; } }
+    int DpiMay() { return DeviceDpi; }
 
     void Bam(object s, EventArgs e)
     {

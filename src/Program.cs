@@ -37,7 +37,8 @@ internal static class Program
     // độc lập với bản cài, để gỡ rồi cài lại vẫn giữ phiên đăng nhập.
     public static string ThuMucDuLieu { get { return Path.Combine(LocalAppData, TEN); } }
     public static string ExeCai { get { return Path.Combine(ThuMuc, "SYVEZA Inbox.exe"); } }
-    static string LoiTatStart { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SYVEZA Inbox.lnk"); } }
+    // Mono trả Programs rỗng: khi đó lối tắt vào thư mục menu của desktop này.
+    static string LoiTatStart { get { var d = Environment.GetFolderPath(Environment.SpecialFolder.Programs); return Path.Combine(d == "" ? Path.Combine(LocalAppData, "applications") : d, "SYVEZA Inbox.lnk"); } }
     static string LoiTatDesktop { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SYVEZA Inbox.lnk"); } }
 
     [STAThread]
