@@ -75,20 +75,15 @@ public sealed class MayMoi : IDisposable
         using (var p = Process.Start(new ProcessStartInfo(lenh, args) { UseShellExecute = false })) { p.WaitForExit(); return p.ExitCode; }
     }
 
-    public string GiaTriGo(string ten)
-    {
-        var v = XDocument.Load(KhoaGo).Root.Elements("value").FirstOrDefault(e => (string)e.Attribute("name") == ten);
-        return v == null ? null : v.Value;
-    }
-
     // Bản cài đủ cả: exe giống bản build, hai lối tắt trỏ vào nó, mục gỡ cài.
     public void DaCaiDu()
     {
         Assert.Equal(File.ReadAllBytes(ExeBuild), File.ReadAllBytes(ExeCai));
         Assert.Contains("Target=" + ExeCai + "\n", File.ReadAllText(LoiTatStart));
         Assert.Contains("Target=" + ExeCai + "\n", File.ReadAllText(LoiTatDesktop));
-        Assert.Equal("1.0.1", GiaTriGo("DisplayVersion"));
-        Assert.Equal("\"" + ExeCai + "\" --go", GiaTriGo("UninstallString"));
+        var go = XDocument.Load(KhoaGo).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
+        Assert.Equal("1.0.1", go["DisplayVersion"]);
+        Assert.Equal("\"" + ExeCai + "\" --go", go["UninstallString"]);
     }
 
     public void Dispose()
