@@ -34,9 +34,8 @@ internal class CuaSoCai : Form
         {
             try
             {
-                // COLORREF is 0x00BBGGRR, so blue is shifted highest; chu repeats the CHU color
-                // values.
-                int dark = 1; int cap = NEN.B << 16 | (NEN.G << 8) | NEN.R, chu = 247 << 16 | (240 << 8) | 236;
+                // COLORREF is 0x00BBGGRR, so blue is shifted highest.
+                int dark = 1; int cap = NEN.B << 16 | (NEN.G << 8) | NEN.R, chu = CHU.B << 16 | (CHU.G << 8) | CHU.R;
                 // Attribute 20 is immersive dark mode; older Windows builds accepted only 19, so
                 // that is tried when 20 fails.
                 if (DwmSetWindowAttribute(Handle, 20, ref dark, 4) != 0) DwmSetWindowAttribute(Handle, 19, ref dark, 4);
